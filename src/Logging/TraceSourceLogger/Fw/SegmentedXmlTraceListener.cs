@@ -227,6 +227,7 @@ namespace VallaLio.Seed.Logging.TraceSource
             basicTraceFileName = filename;
 
             currentFileSuffixNumber = GetTraceFileNumber();
+            OpenActualFile();
         }
 
         private void StartNewTraceFile()

@@ -1,0 +1,7 @@
+namespace VallaLio.Seed.Logging
+{
+    public interface ILoggerProvider
+    {
+        ILogger Create(string loggerName);
+    }
+}
