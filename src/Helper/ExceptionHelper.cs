@@ -4,6 +4,6 @@ namespace VallaLio.Seed.Helper
 {
     public static class ExceptionHelper
     {
-        public static string AsText(Exception ex) => ex?.ToString();
+        public static string AsText(Exception ex) => ex.ToString();
     }
 }
