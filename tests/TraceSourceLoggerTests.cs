@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
-using VallaLio.Seed.Logging;
-using VallaLio.Seed.Logging.TraceSource;
 using Xunit;
 
 namespace VallaLio.Seed.Logging.TraceSource.Tests
