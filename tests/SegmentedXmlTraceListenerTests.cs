@@ -21,7 +21,7 @@ namespace VallaLio.Seed.Logging.TraceSource.Tests
 
             for (var i = 0; i < 20 && listener.CurrentTraceFileName.EndsWith("_0001.svclog"); i++)
             {
-                source.TraceEvent(TraceEventType.Information, i, new string('x', 300));
+                listener.TraceEvent(null, "Segmented", TraceEventType.Information, i, new string('x', 300));
             }
 
             source.TraceEvent(TraceEventType.Information, 99, "last");
@@ -29,6 +29,7 @@ namespace VallaLio.Seed.Logging.TraceSource.Tests
 
             Assert.Equal(new[] { "segmented_0001.svclog", "segmented_0002.svclog" }, Directory.GetFiles(Logs, "segmented_*").Select(Path.GetFileName).OrderBy(name => name));
             Assert.True(new FileInfo(Path.Combine(Logs, "segmented_0001.svclog")).Length > 1024);
+            Assert.EndsWith("</E2ETraceEvent>", File.ReadAllText(Path.Combine(Logs, "segmented_0001.svclog")).TrimEnd());
             Assert.Contains(">last<", File.ReadAllText(Path.Combine(Logs, "segmented_0002.svclog")));
 
             var later = new SegmentedXmlTraceListener("logs/segmented.svclog");

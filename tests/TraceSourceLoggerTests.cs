@@ -68,8 +68,10 @@ namespace VallaLio.Seed.Logging.TraceSource.Tests
         public void ProcessWritesStartAndStopWithTimingParentAndArgs()
         {
             var parent = logger.BeginProcess(MethodBase.GetCurrentMethod());
-            var child = logger.BeginProcess("Child", new Dictionary<string, string> { ["Arg"] = "1" }, parent);
-            logger.EndProcess(child, new Dictionary<string, string> { ["Rows"] = "2" });
+            var child = logger.BeginProcess("Child", new Dictionary<string, string> { ["Arg Name"] = "1" }, parent);
+            var given = new Dictionary<string, string> { ["Row Count"] = "2", ["Id"] = "mine" };
+            logger.EndProcess(child, given);
+            Assert.Equal(2, given.Count);
 
             var events = Events();
             Assert.Equal(new[] { "Start", "Start", "Stop" }, events.Select(e => e.Type));
@@ -80,12 +82,12 @@ namespace VallaLio.Seed.Logging.TraceSource.Tests
             Assert.Equal("Child", stop[0]);
             var fragment = XElement.Parse(stop[1]);
             var data = fragment.Element("Data");
-            Assert.Equal(new[] { "Rows", "Id", "BeginOn", "EndOn", "Elapsed", "ParentId" }, data.Elements().Select(e => e.Name.LocalName));
+            Assert.Equal(new[] { "Row_x0020_Count", "Id", "BeginOn", "EndOn", "Elapsed", "ParentId" }, data.Elements().Select(e => e.Name.LocalName));
             Assert.Equal(child.Id.ToString(), data.Element("Id").Value);
             Assert.Equal(child.BeginOn, DateTime.Parse(data.Element("BeginOn").Value).ToUniversalTime());
             Assert.Matches("^[0-9]+ms$", data.Element("Elapsed").Value);
             Assert.Equal(parent.Id.ToString(), data.Element("ParentId").Value);
-            Assert.Equal("<Args><Arg>1</Arg></Args>", fragment.Element("Args").ToString(SaveOptions.DisableFormatting));
+            Assert.Equal("<Args><Arg_x0020_Name>1</Arg_x0020_Name></Args>", fragment.Element("Args").ToString(SaveOptions.DisableFormatting));
         }
 
         [Fact]

@@ -260,6 +260,7 @@ namespace VallaLio.Seed.Logging.TraceSource
                 return;
             }
 
+            sw.Flush();
             var fs = (FileStream)sw.BaseStream;
             fs.Close();
 

@@ -84,12 +84,16 @@ namespace VallaLio.Seed.Logging.TraceSource
             {
                 data = new Dictionary<string, string>();
             }
+            else
+            {
+                data = new Dictionary<string, string>(data);
+            }
 
-            data.Add("Id", process.Id.ToString());
-            data.Add("BeginOn", process.BeginOn.ToString("o"));
-            data.Add("EndOn", end.ToString("o"));
-            data.Add("Elapsed", GetElapsed(process.BeginOn, end));
-            data.Add("ParentId", process.Parent?.Id.ToString());
+            data["Id"] = process.Id.ToString();
+            data["BeginOn"] = process.BeginOn.ToString("o");
+            data["EndOn"] = end.ToString("o");
+            data["Elapsed"] = GetElapsed(process.BeginOn, end);
+            data["ParentId"] = process.Parent?.Id.ToString();
 
             TraceInternal(TraceEventType.Stop, process.Name, data, process.Args);
         }
@@ -161,7 +165,7 @@ namespace VallaLio.Seed.Logging.TraceSource
                     xml.WriteStartElement("Data");
                     foreach (var element in data)
                     {
-                        xml.WriteElementString(element.Key, element.Value);
+                        xml.WriteElementString(XmlConvert.EncodeLocalName(element.Key), element.Value);
                     }
                     xml.WriteEndElement();
                 }
@@ -171,7 +175,7 @@ namespace VallaLio.Seed.Logging.TraceSource
                     xml.WriteStartElement("Args");
                     foreach (var element in args)
                     {
-                        xml.WriteStartElement(element.Key);
+                        xml.WriteStartElement(XmlConvert.EncodeLocalName(element.Key));
                         xml.WriteString(element.Value);
                         xml.WriteEndElement();
                     }
