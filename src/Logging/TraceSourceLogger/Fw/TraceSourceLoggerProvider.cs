@@ -7,7 +7,7 @@ namespace VallaLio.Seed.Logging.TraceSource
     public class TraceSourceLoggerProvider : ILoggerProvider
     {
         private static readonly object SyncRoot = new Object();
-        private static ConcurrentBag<TraceSourceLogger> logger = new ConcurrentBag<TraceSourceLogger>();
+        private static ConcurrentBag<TraceSourceLogger> loggers = new ConcurrentBag<TraceSourceLogger>();
 
         public ILogger Create(string loggerName)
         {
@@ -18,11 +18,11 @@ namespace VallaLio.Seed.Logging.TraceSource
         {
             lock (SyncRoot)
             {
-                var result = logger.FirstOrDefault(r => r.GetName().Equals(loggerName, StringComparison.InvariantCultureIgnoreCase));
+                var result = loggers.FirstOrDefault(r => r.GetName().Equals(loggerName, StringComparison.InvariantCultureIgnoreCase));
                 if (result == null)
                 {
                     result = new TraceSourceLogger(loggerName);
-                    logger.Add(result);
+                    loggers.Add(result);
                 }
 
                 return result;
