@@ -1,6 +1,5 @@
 using VallaLio.Seed.Helper;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -14,7 +13,7 @@ namespace VallaLio.Seed.Logging.TraceSource
     public class TraceSourceLogger : ILogger
     {
         private static readonly object SyncRoot = new Object();
-        private static volatile Dictionary<Guid, int> eventCounter = new Dictionary<Guid, int>();
+        private static readonly Dictionary<Guid, int> eventCounter = new Dictionary<Guid, int>();
 
         private readonly System.Diagnostics.TraceSource source;
 
@@ -120,8 +119,7 @@ namespace VallaLio.Seed.Logging.TraceSource
 
         public void Error(Exception ex, IDictionary<string, string> data = null)
         {
-            var msg = ExceptionHelper.AsText(ex);
-            Error(msg, data);
+            Error(ExceptionHelper.AsText(ex), data);
         }
 
         public void Critical(string message, IDictionary<string, string> data = null)
