@@ -77,8 +77,7 @@ namespace VallaLio.Seed.Logging.TraceSource
                 }
 
                 var fs = (FileStream)sw.BaseStream;
-                var currentfn = fs.Name;
-                var fi = new FileInfo(currentfn);
+                var fi = new FileInfo(fs.Name);
 
                 // Trace rolling condition.
                 return fi.Length / 1024 > MaxTraceFileSizeKb;
@@ -261,8 +260,7 @@ namespace VallaLio.Seed.Logging.TraceSource
             }
 
             sw.Flush();
-            var fs = (FileStream)sw.BaseStream;
-            fs.Close();
+            sw.BaseStream.Close();
 
             Writer = null;
         }
@@ -332,9 +330,9 @@ namespace VallaLio.Seed.Logging.TraceSource
                 && !string.IsNullOrEmpty(Attributes["MaxTraceFileSizeKb"]))
             {
                 var text = Attributes["MaxTraceFileSizeKb"];
-                if (int.TryParse(text, out var _))
+                if (int.TryParse(text, out _))
                 {
-                    maxTraceFileSizeKb = int.Parse(Attributes["MaxTraceFileSizeKb"], NumberFormatInfo.InvariantInfo);
+                    maxTraceFileSizeKb = int.Parse(text, NumberFormatInfo.InvariantInfo);
                 }
                 else
                 {
