@@ -259,8 +259,7 @@ namespace VallaLio.Seed.Logging.TraceSource
                 return;
             }
 
-            sw.Flush();
-            sw.BaseStream.Close();
+            sw.Close();
 
             Writer = null;
         }
